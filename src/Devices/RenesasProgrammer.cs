@@ -321,8 +321,10 @@ namespace RenesasManager.Devices
                 throw new Exception("Response from UploadHexFile is null.");
             }
 
-            throw new NotImplementedException("Not implemented yet xd. It is needed? TODO: sellerio");
-
+            // The records go on after the first reply up to the prompt; only the lines that begin
+            // with ':' are Intel HEX records.
+            response += WaitForCommandReady();
+            File.WriteAllLines(filename, response.Split('\n').Select(line => line.Trim()).Where(line => line.StartsWith(':')));
         }
 
         /// <summary>

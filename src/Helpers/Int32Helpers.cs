@@ -1,8 +1,8 @@
 namespace RenesasManager.Helpers
 {
-	internal class Int32Helpers
+	internal static class Int32Helpers
 	{
-		internal static int HexToInt32(string hexValue)
+		internal static int HexToInt32(this string hexValue)
 		{
 			var bytes = IDEA.Utilities.StringUtilities.HexStringToByteArray(hexValue, true);
 			int result = 0;

@@ -53,9 +53,9 @@ namespace RenesasManager.Models
 		public void SetChecksumValue(int value)
 		{
 			Checksum = value;
-			// Only the low 16 bits of value are negated, and the result is sign-extended. For
-			// example, 0x1A2B gives -6699 (0xFFFFE5D5), 0x0001 gives -1, and 0 gives 0.
-			ChecksumTwosCompliment = (short)(0 - (short)value);
+			// Only the low 16 bits of value are negated, and the result stays unsigned. For
+			// example, 0x1A2B gives 0xE5D5, 0x0001 gives 0xFFFF, and 0 gives 0.
+			ChecksumTwosCompliment = (ushort)(0 - value);
 		}
 
 		/// <summary>

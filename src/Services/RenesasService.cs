@@ -127,6 +127,7 @@ namespace RenesasManager.Services
                 Rs232ConnectionDescriptor connectionInfo = device.Connection;
                 programmer.SetUartProperties(connectionInfo.COMPort, connectionInfo.Baudrate, "\r\n");
                 programmer.Connect();
+                OnDeviceConnected?.Invoke(programmer, EventArgs.Empty);
 
                 // save Renesas state
                 int idx = device.Id - 1;
@@ -144,6 +145,7 @@ namespace RenesasManager.Services
                 // Open errors are only logged. The programmer is returned unconnected, and
                 // ValidateDevice later tries to reconnect it.
                 Serilog.Log.Error(ex, "Unable to open Renesas device {@Device}", device);
+                OnDeviceOpenError?.Invoke(programmer, EventArgs.Empty);
             }
 
             return programmer;
@@ -179,10 +181,12 @@ namespace RenesasManager.Services
             try
             {
                 device.Close();
+                OnDeviceDisconnected?.Invoke(device, EventArgs.Empty);
             }
             catch (Exception ex)
             {
                 Serilog.Log.Error(ex, "Could not kill device '{Name}'", device.Name);
+                OnDeviceCloseError?.Invoke(device, EventArgs.Empty);
             }
         }
 
