@@ -14,6 +14,7 @@ namespace FP6StandIn
 
         private readonly Process _socat;
         private readonly SerialPort _port;
+        private volatile bool _disposed;
         private int _baudrate = 115200;
         private int _programArea;
         private string _parameterFile = string.Empty;
@@ -48,6 +49,7 @@ namespace FP6StandIn
 
         public void Dispose()
         {
+            _disposed = true;
             _port.Close();
             _socat.Kill();
             _socat.WaitForExit();
@@ -67,9 +69,8 @@ namespace FP6StandIn
                     }
                 }
             }
-            catch (Exception) when (!_port.IsOpen)
+            catch (Exception) when (_disposed)
             {
-                // Disposed.
             }
         }
 

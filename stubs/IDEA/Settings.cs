@@ -10,7 +10,7 @@ namespace IDEA.Settings.Manager
 {
     public class SettingsManager
     {
-        public const string FileName = "settings.json";
+        private const string FileName = "settings.json";
 
         public static SettingsManager Instance { get; } = new();
 
