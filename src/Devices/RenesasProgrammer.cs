@@ -32,6 +32,10 @@ namespace RenesasManager.Devices
         /// the same port.
         /// </summary>
         private readonly object _lock = new();
+        /// <summary>
+        /// Text read after the last PASS that WaitForPASS found.
+        /// </summary>
+        private string _afterPass = string.Empty;
 
         /// <summary>
         /// Each get or set is a round trip to the programmer, not a cached value.
@@ -89,13 +93,23 @@ namespace RenesasManager.Devices
 
             Uart.Open(true);
 
-            //Sends 2 enters to build connection
-            Uart.SendReceiveString("\r\n");
-            Uart.SendReceiveString("\r\n");
+            try
+            {
+                //Sends 2 enters to build connection
+                Uart.SendReceiveString("\r\n");
+                Uart.SendReceiveString("\r\n");
 
-            // Discards whatever the wake-up lines produced so the first real command's echo check
-            // does not see it.
-            Uart.FlushBuffers();
+                // Discards whatever the wake-up lines produced so the first real command's echo
+                // check does not see it.
+                Uart.FlushBuffers();
+            }
+            catch
+            {
+                // A failed wake-up closes the port again, so the next Connect or Reconnect starts
+                // over.
+                Uart.Close();
+                throw;
+            }
             IsConnected = true;
         }
 
@@ -109,7 +123,7 @@ namespace RenesasManager.Devices
             {
                 if (Uart.IsOpen)
                 {
-                    return true;
+                    return IsConnected;
                 }
 
                 Uart.Open(true);
@@ -125,6 +139,7 @@ namespace RenesasManager.Devices
             catch (Exception e)
             {
                 Log.Error(e, "Error reconnecting renesas '{Name}'", Name);
+                Uart.Close();
             }
             return false;
         }
@@ -137,6 +152,7 @@ namespace RenesasManager.Devices
             }
 
             Uart.Close();
+            IsConnected = false;
         }
 
         #region DevInfo
@@ -759,8 +775,12 @@ namespace RenesasManager.Devices
                     // waits.
                     lock (_lock)
                     {
-                        if (Regex.IsMatch(Uart.ReadExisting(), "(PASS)"))
+                        Match pass = Regex.Match(Uart.ReadExisting(), "(PASS)");
+                        if (pass.Success)
                         {
+                            // What came with PASS, such as the prompt, is kept for
+                            // WaitForCommandReady.
+                            _afterPass = pass.Result("$'");
                             return true;
                         }
                         Thread.Sleep(100);
@@ -783,7 +803,9 @@ namespace RenesasManager.Devices
         {
             lock (_lock)
             {
-                string response = Uart.ReadTo(">");
+                int prompt = _afterPass.IndexOf('>');
+                string response = prompt >= 0 ? _afterPass[..prompt] : _afterPass + Uart.ReadTo(">");
+                _afterPass = string.Empty;
                 CheckForError(response);
                 return response;
             }

@@ -176,8 +176,8 @@ namespace FP6StandIn
         }
 
         /// <summary>
-        /// Answers the command (when given), takes the lines up to Ctrl-Z, then PASS and, after a
-        /// pause, the prompt.
+        /// Answers the command (when given), takes the lines up to Ctrl-Z, then PASS and the prompt
+        /// together.
         /// </summary>
         private List<string> Transfer(string command, string reply)
         {
@@ -186,9 +186,7 @@ namespace FP6StandIn
                 _port.Write($"{command}\r\n{reply}\r\n");
             }
             List<string> lines = ReadTransfer();
-            _port.Write("PASS\r\n");
-            Thread.Sleep(TransferPause);
-            _port.Write(">");
+            _port.Write("PASS\r\n>");
             return lines;
         }
 
