@@ -177,7 +177,7 @@ namespace RenesasManager.Devices
         /// </summary>
         private void DownloadParameterFile(string prmFile)
         {
-            string response = SendReceiveString("downprm");
+            string response = SendReceiveString(FPXCommands.cmdDownloadPrm);
             // The programmer must report it is loading before the file lines are streamed;
             // otherwise the data would be read as commands.
             if (!response.Contains("Now loading..."))
@@ -200,7 +200,7 @@ namespace RenesasManager.Devices
                 throw new FileNotFoundException($"File '{esfFile}' does not exist.");
             }
 
-            string message = $"downset fname=\"{esfFile}\"";
+            string message = $"{FPXCommands.cmdDownSet} fname=\"{esfFile}\"";
             string response = SendReceiveString(message);
             if (!response.Contains("Now loading..."))
             {
@@ -229,7 +229,7 @@ namespace RenesasManager.Devices
             // The file's creation time goes to the programmer at minute precision, for example
             // ftime="2024-05-01 13:07". When addToProgrammer is false the format leaves two spaces
             // after "lod".
-            string message = $"{"lod"} {(addToProgrammer ? "add" : string.Empty)} fname=\"{flashFile}\" ftime=\"{creationDate:yyyy-MM-dd HH:mm}\"";
+            string message = $"{FPXCommands.cmdDownload} {(addToProgrammer ? "add" : string.Empty)} fname=\"{flashFile}\" ftime=\"{creationDate:yyyy-MM-dd HH:mm}\"";
             string response = SendReceiveString(message);
             if (addToProgrammer)
             {
@@ -289,7 +289,7 @@ namespace RenesasManager.Devices
                 throw new InvalidOperationException("There is no checksum type selected to retrieve");
             }
 
-            string response = SendReceiveTo("fcks");
+            string response = SendReceiveTo(FPXCommands.cmdFileChecksum);
             // An empty or whitespace-only reply is rejected before it is parsed; parsing is left
             // to the RenesasChecksum helpers.
             if (string.IsNullOrEmpty(response) || string.IsNullOrWhiteSpace(response))
@@ -330,7 +330,7 @@ namespace RenesasManager.Devices
                 throw new Exception($"File '{filename}' does not exist.");
             }
 
-            string message = $"{"hex"}";
+            string message = FPXCommands.cmdUploadHex;
             string response = SendReceiveString(message);
             if (string.IsNullOrEmpty(response))
             {
@@ -348,7 +348,7 @@ namespace RenesasManager.Devices
         /// </summary>
         public void EPV()
         {
-            string response = SendReceiveTo("epv", timeout: InfiniteTimeout);
+            string response = SendReceiveTo(FPXCommands.cmdEPV, timeout: InfiniteTimeout);
             // A match yields three groups (whole match, outer, inner), so the count is 3 whenever
             // PASS appears anywhere, otherwise 1.
             Match epv = Regex.Match(response, "((PASS)+)");
@@ -361,7 +361,7 @@ namespace RenesasManager.Devices
 
         public void Erase()
         {
-            string response = SendReceiveTo("ers", timeout: InfiniteTimeout);
+            string response = SendReceiveTo(FPXCommands.cmdErase, timeout: InfiniteTimeout);
             if (!Regex.IsMatch(response, "(PASS)"))
             {
                 CheckForError(response);
@@ -371,7 +371,7 @@ namespace RenesasManager.Devices
 
         public void Program()
         {
-            string response = SendReceiveTo("prg", timeout: InfiniteTimeout);
+            string response = SendReceiveTo(FPXCommands.cmdProgram, timeout: InfiniteTimeout);
             Match prg = Regex.Match(response, "((PASS)+)");
             if (prg.Groups.Count != 3)
             {
@@ -382,7 +382,7 @@ namespace RenesasManager.Devices
 
         public void Verify()
         {
-            string response = SendReceiveTo("vrf", timeout: InfiniteTimeout);
+            string response = SendReceiveTo(FPXCommands.cmdVerify, timeout: InfiniteTimeout);
             Match verify = Regex.Match(response, "((PASS)+)");
             if (verify.Groups.Count != 3)
             {
@@ -400,7 +400,7 @@ namespace RenesasManager.Devices
             string response = null;
             try
             {
-                response = SendReceiveTo("bln");
+                response = SendReceiveTo(FPXCommands.cmdBlankCheck);
             }
             catch (Exception ex)
             {
@@ -435,7 +435,7 @@ namespace RenesasManager.Devices
                 throw new Exception("Program Area must be a positive number.");
             }
 
-            string message = $"{"progarea"} {area}";
+            string message = $"{FPXCommands.cmdProgramArea} {area}";
             string response = SendReceiveTo(message);
             if (!Regex.IsMatch(response, "(Active Program Area:)"))
             {
@@ -451,7 +451,7 @@ namespace RenesasManager.Devices
                 throw new InvalidOperationException("There is no checksum type selected to retrieve");
             }
 
-            string response = SendReceiveTo("sum");
+            string response = SendReceiveTo(FPXCommands.cmdChecksum);
             if (string.IsNullOrEmpty(response) || string.IsNullOrWhiteSpace(response))
             {
                 throw new InvalidOperationException("Response from ReadChecksum is null.");
@@ -526,12 +526,12 @@ namespace RenesasManager.Devices
             {
                 throw new ArgumentException("Error ocurred retrieving baudrate.");
             }
-            SendReceiveString("brt " + brStr);
+            SendReceiveString(FPXCommands.cmdBaudrate + " " + brStr);
         }
 
         private Baudrate GetBaudrate()
         {
-            string response = SendReceiveString("brt");
+            string response = SendReceiveString(FPXCommands.cmdBaudrate);
             // Takes the text after the colon, either a number or USB with an optional bracketed
             // word such as "USB (HS)", case-insensitively.
             string brStr = Regex.Match(response, "(?<=:\\s?)(?:(USB|\\d+)(\\s?\\(\\w+\\))?)", RegexOptions.IgnoreCase).Value;
@@ -577,22 +577,22 @@ namespace RenesasManager.Devices
 
         private string GetProgramFilenameRunning()
         {
-            return SendReceiveTo("files");
+            return SendReceiveTo(FPXCommands.cmdFiles);
         }
 
         private string GetParameterInfo()
         {
-            return SendReceiveTo("prm");
+            return SendReceiveTo(FPXCommands.cmdParameterInfo);
         }
 
         private string GetDeviceInformation()
         {
-            return SendReceiveTo("conf");
+            return SendReceiveTo(FPXCommands.cmdDeviceConfig);
         }
 
         private RenesasVersion GetDeviceVersion()
         {
-            string response = SendReceiveTo("ver");
+            string response = SendReceiveTo(FPXCommands.cmdVer);
 
             #region Firmware
             string fw = Regex.Match(response, "(?<=Firmware Version V)(\\d+\\.\\d+\\.\\d+)").Value;

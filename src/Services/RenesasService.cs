@@ -539,7 +539,7 @@ namespace RenesasManager.Services
                                 string message = $"Renesas #{nest + 1} {Resource.ReadyToRun.ToLower()}";
                                 Serilog.Log.Information("{Message}", message);
 
-                                RenesasSettings settings = SettingsManager.Instance.GetNode<RenesasSettings>("renesasSettings");
+                                RenesasSettings settings = SettingsManager.Instance.GetNode<RenesasSettings>(RenesasSettings.Node);
                                 if (!settings.RenesasSkipBufferVerificationPerRun)
                                 {
                                     // Returning from Ready keeps the state, so the next update

@@ -401,7 +401,7 @@ namespace RenesasManager.Tests
         {
             // Uses the same parameter name and default as RenesasTestMethodCommonData, without
             // loading the model's file paths.
-            string errorText = paramList.GetStepParameterValueOrDefault<string>("Error Text", "custom-error-here");
+            string errorText = paramList.GetStepParameterValueOrDefault<string>(RenesasTestMethodCommonData.ParameterNameErrorText, RenesasTestMethodCommonData.DefaultErrorTextValue);
             try
             {
                 RenesasProgrammer renesas = GetNestDevice<RenesasProgrammer>();
