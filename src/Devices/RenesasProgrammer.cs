@@ -330,8 +330,7 @@ namespace RenesasManager.Devices
                 throw new Exception($"File '{filename}' does not exist.");
             }
 
-            string message = FPXCommands.cmdUploadHex;
-            string response = SendReceiveString(message);
+            string response = SendReceiveString(FPXCommands.cmdUploadHex);
             if (string.IsNullOrEmpty(response))
             {
                 throw new Exception("Response from UploadHexFile is null.");
@@ -633,15 +632,13 @@ namespace RenesasManager.Devices
             }
             #endregion
 
-            RenesasVersion version = new RenesasVersion()
+            return new RenesasVersion()
             {
                 Firmware = new Version(fw),
                 Hardware = new Version(hw),
                 SerialNumber = sn,
                 StandardMode = sm
             };
-
-            return version;
         }
         #endregion
         /// <summary>
@@ -750,8 +747,7 @@ namespace RenesasManager.Devices
                     }
                     //a small wait so that uart has some time to get data, feels nicer xd.
                     Thread.Sleep(msWaitAfterData);
-                    string rcv = Uart.ReadExisting();
-                    return rcv;
+                    return Uart.ReadExisting();
                 }
             }
             finally

@@ -133,9 +133,7 @@ namespace RenesasManager.Models
 
 			// Group 0 holds only the hex digits because the label is matched by the lookbehind, so
 			// here it equals group 1.
-			int totalChecksum = Int32Helpers.HexToInt32(match.Groups[0].Value);
-
-			fileChecksum.TotalChecksum = totalChecksum;
+			fileChecksum.TotalChecksum = match.Groups[0].Value.HexToInt32();
 		}
 		#endregion "Static functions"
 	}

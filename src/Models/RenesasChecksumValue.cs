@@ -86,9 +86,9 @@ namespace RenesasManager.Models
 		{
 			ArgumentNullException.ThrowIfNull(match, nameof(match));
 
-			var start = Int32Helpers.HexToInt32(match.Groups[1].Value);
-			var end = Int32Helpers.HexToInt32(match.Groups[2].Value);
-			var chksum = Int32Helpers.HexToInt32(match.Groups[3].Value);
+			var start = match.Groups[1].Value.HexToInt32();
+			var end = match.Groups[2].Value.HexToInt32();
+			var chksum = match.Groups[3].Value.HexToInt32();
 
 			this.SetMemoryArea(start, end);
 			this.SetChecksumValue(chksum);

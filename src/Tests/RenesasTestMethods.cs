@@ -323,8 +323,7 @@ namespace RenesasManager.Tests
             RenesasProgrammer renesas = GetNestDevice<RenesasProgrammer>();
             ValidateDeviceEx(renesas);
 
-            bool result = renesas.BlankCheck();
-            return result;
+            return renesas.BlankCheck();
         }
 
         /// <summary>
