@@ -1,7 +1,7 @@
 namespace RenesasManager.Enums
 {
     /// <summary>
-    /// Not used by the classes in these files.
+    /// States of the update state machine that RenesasService runs for each nest.
     /// </summary>
     public enum SMStates
     {

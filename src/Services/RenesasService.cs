@@ -291,14 +291,14 @@ namespace RenesasManager.Services
             Serilog.Log.Verbose("fcks: {DevChecksum}", devChecksum);
 
             bool isRL78 = modelReader.ReadModelParameters<bool>(TwosComplimentColumnName);
-            uint fileChecksum = GetFileChecksum(modelReader.ReadModelParameters(CodeFlashFileColumnName), isRL78);
-            uint fileData = GetFileChecksum(modelReader.ReadModelParameters(DataFlashFileColumnName), isRL78);
+            uint fileCodeChecksum = GetFileChecksum(modelReader.ReadModelParameters(CodeFlashFileColumnName), isRL78);
+            uint fileDataChecksum = GetFileChecksum(modelReader.ReadModelParameters(DataFlashFileColumnName), isRL78);
 
-            Serilog.Log.Information("File checksum -> CodeFlash:{CodeFlash:X8} DataFlash:{DataFlash:X8} in renesasFP6 #{Nest}", fileChecksum, fileData, nest + 1);
+            Serilog.Log.Information("File checksum -> CodeFlash:{CodeFlash:X8} DataFlash:{DataFlash:X8} in renesasFP6 #{Nest}", fileCodeChecksum, fileDataChecksum, nest + 1);
             Serilog.Log.Information("Device checksum -> CodeFlash:{CodeFlash:X8} DataFlash:{DataFlash:X8} in renesasFP6 #{Nest}", devChecksum.CodeFlashChecksum, devChecksum.DataFlashChecksum, nest + 1);
 
             // Only the code flash checksum decides whether the buffer is accepted.
-            return devChecksum.CodeFlashChecksum.CompareTo(fileChecksum);
+            return devChecksum.CodeFlashChecksum.CompareTo(fileCodeChecksum);
         }
 
         internal static uint GetFileChecksum(string filename, bool asTwosCompliment)
